@@ -184,5 +184,17 @@ namespace CsBrynhildrLib.Net
 
 			Send(sendData);
 		}
+
+		public unsafe BrynhildrDefine.COM_DATA? ReciveComData()
+		{
+			var sz = System.Runtime.InteropServices.Marshal.SizeOf(typeof(BrynhildrDefine.COM_DATA));
+			var reciveData = new Byte[sz];
+			if (Receive(reciveData) < sz)
+				return null;
+			fixed (Byte* p = reciveData)
+			{
+				return *(BrynhildrDefine.COM_DATA*)p; // for unsafe code.
+			}
+		}
 	}
 }
