@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using CsBrynhildrLib.Net;
 
 namespace BrynhildrStub
@@ -44,7 +43,7 @@ namespace BrynhildrStub
 			this.listener = new TcpListener(IPAddress.Loopback, port);
 			this.listener.Start();
 			this.Port = ((IPEndPoint)this.listener.LocalEndpoint).Port;
-			Task.Run(AcceptLoop);
+			new Thread(AcceptLoop) { IsBackground = true }.Start();
 		}
 
 		public void Stop()
@@ -52,18 +51,21 @@ namespace BrynhildrStub
 			this.listener.Stop();
 		}
 
-		private async Task AcceptLoop()
+		/// <summary>
+		/// one thread a session: sessions block, and must not hold up the thread pool that the client uses.
+		/// </summary>
+		private void AcceptLoop()
 		{
 			while (true)
 			{
 				Socket client;
 				try {
-					client = await this.listener.AcceptSocketAsync();
+					client = this.listener.AcceptSocket();
 				}
 				catch (Exception) {
 					return; // stopped.
 				}
-				_ = Task.Run(() => Session(client));
+				new Thread(() => Session(client)) { IsBackground = true }.Start();
 			}
 		}
 
