@@ -92,6 +92,9 @@ namespace CsBrynhildrLib.Net
 			this.socketControl.InitPassword(host, port, password);
 			this.socketGraphics.InitPassword(host, port, password);
 			this.socketSound.InitPassword(host, port, password);
+			this.Host = host;
+			this.Port = port;
+			this.Password = password;
 
 			// message info
 			this.ControlMessenger = new Messenger();
@@ -198,7 +201,8 @@ namespace CsBrynhildrLib.Net
 		private void DisconnectSocket(BrynhildrSocketkContainer socket)
 		{
 			lock (socket) {
-				socket.Disconnect(reuseSocket: true);
+				if (socket.Connected)
+					socket.Disconnect(reuseSocket: true);
 			}
 		}
 
@@ -234,18 +238,18 @@ namespace CsBrynhildrLib.Net
 				{
 					// for unsafe code. only "0000"(Fix size 4 byte).
 					var s = "0000";
-					var chars = s.ToCharArray();
+					var bytes = System.Text.Encoding.ASCII.GetBytes(s);
 					var copy_sz = 4;
 					unsafe
 					{
-						Marshal.Copy(chars, 0, (IntPtr)(com_data.ver), copy_sz);
+						Marshal.Copy(bytes, 0, (IntPtr)(com_data.ver), copy_sz);
 					}
 				}
                 
 				com_data.data_type = 0x01;
 				com_data.thread = 0x01;
 				com_data.mode = 0x05;                    // common
-				com_data.monitor_no = 0x01;              // common
+				com_data.monitor_no = (sbyte)controlInput.MonitorNo; // caller's screen
 				com_data.control = 0x01;
 				com_data.zoom = controlInput.VideoZoom;
 				com_data.image_cx = captureCx;

@@ -28,18 +28,33 @@ namespace CsBrynhildrLib.Tests
 		}
 
 		[Fact]
-		public void ControlSendsInputAndReportsScreenSize()
+		public unsafe void ControlSendsInputAndReportsScreenSize()
 		{
 			var sizes = new List<(int, int)>();
 			this.manager.ConnectedSizechange += (cx, cy) => sizes.Add((cx, cy));
-			var input = new ControlInput { MouseX = 12, MouseY = 34 };
+			var input = new ControlInput { MonitorNo = 2, MouseX = 12, MouseY = 34, IsKeyDown = true, KeyCode = 65 };
 			for (int i = 0; i < 3; ++i)
 				this.manager.TickControl(input);
 
 			Assert.Equal(new[] { (80, 60), (80, 60), (80, 60) }, sizes);
 			var last = this.server.LastControl.Value;
-			Assert.Equal((12, 34), (last.mouse_x, last.mouse_y));
+			Assert.Equal((2, 12, 34, 1, 65), (last.monitor_no, last.mouse_x, last.mouse_y, last.keydown, last.keycode));
+			Assert.Equal("0000", new string(new[] { (char)last.ver[0], (char)last.ver[1], (char)last.ver[2], (char)last.ver[3] }));
+			Assert.Equal(0, last.samplerate);
 			Assert.Equal(3 * 256UL, this.manager.GetSendDataCount());
+		}
+
+		[Fact]
+		public void RefusedPasswordReturnsQuietlyAndRetries()
+		{
+			var refused = new BrynhildrConnectManager("127.0.0.1", this.server.Port.ToString(), "wrong");
+			var sizeChanged = false;
+			refused.ConnectedSizechange += (cx, cy) => sizeChanged = true;
+			for (int i = 0; i < 3; ++i)
+				refused.TickControl(new ControlInput());
+
+			Assert.False(sizeChanged);
+			Assert.Equal(3, Volatile.Read(ref this.server.RefusedCount));
 		}
 
 		[Fact]
