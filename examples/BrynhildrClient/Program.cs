@@ -18,7 +18,7 @@ manager.ConnectedSizechange += (cx, cy) => {
 	screenCy = cy;
 };
 
-var input = new BrynhildrConnectManager.ControlInput { IsMouseMove = true };
+var input = new BrynhildrConnectManager.ControlInput { IsMouseMove = true, KeyCode = (sbyte)'A' };
 BrynhildrConnectManager.BrynhildrGraphicsBuffer lastFrame = null;
 const int Ticks = 40;
 for (int i = 0; i < Ticks; ++i)
@@ -27,7 +27,6 @@ for (int i = 0; i < Ticks; ++i)
 	input.MouseX = screenCx * i / Ticks;
 	input.MouseY = screenCy * i / Ticks;
 	input.IsKeyDown = (i == Ticks / 2);
-	input.KeyCode = (sbyte)'A';
 	manager.TickControl(input);
 
 	var frame = manager.TickGraphics();

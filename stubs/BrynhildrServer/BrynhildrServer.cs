@@ -163,11 +163,10 @@ namespace BrynhildrStub
 			{
 				var control = this.LastControl ?? BrynhildrDefine.COM_DATA.CreateNewObject();
 				var zoom = control.zoom > 0 ? control.zoom : 1.0;
-				var image = Image((int)(this.Width * zoom), (int)(this.Height * zoom),
-					(int)(control.mouse_x * zoom), (int)(control.mouse_y * zoom));
 				var header = BrynhildrDefine.COM_DATA.CreateNewObject();
 				header.image_cx = (int)(this.Width * zoom);
 				header.image_cy = (int)(this.Height * zoom);
+				var image = Image(header.image_cx, header.image_cy, (int)(control.mouse_x * zoom), (int)(control.mouse_y * zoom));
 				header.server_cx = this.Width;
 				header.server_cy = this.Height;
 				header.data_size = image.Length;
