@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using BrynhildrStub;
+using CsBrynhildrLib.Commons;
 using CsBrynhildrLib.Net;
 using Xunit;
 using ControlInput = CsBrynhildrLib.Net.BrynhildrConnectManager.ControlInput;
@@ -25,6 +26,19 @@ namespace CsBrynhildrLib.Tests
 		{
 			this.manager.Close();
 			this.server.Stop();
+		}
+
+		/// <summary>
+		/// the messages that start with prefix.
+		/// </summary>
+		private static List<string> Collect(Messenger messenger, string prefix)
+		{
+			var got = new List<string>();
+			messenger.OutputStringMessage = s => {
+				if (s.StartsWith(prefix))
+					got.Add(s);
+			};
+			return got;
 		}
 
 		[Fact]
@@ -60,11 +74,7 @@ namespace CsBrynhildrLib.Tests
 		[Fact]
 		public void GraphicsStartsAfterFiveControlTicksWithZoomedFrames()
 		{
-			var dataSizes = new List<string>();
-			this.manager.GraphicsMessenger.OutputStringMessage = s => {
-				if (s.StartsWith("data_size"))
-					dataSizes.Add(s);
-			};
+			var dataSizes = Collect(this.manager.GraphicsMessenger, "data_size");
 			var input = new ControlInput { VideoZoom = 0.5 };
 			for (int i = 0; i < 5; ++i) {
 				this.manager.TickControl(input);
@@ -80,11 +90,7 @@ namespace CsBrynhildrLib.Tests
 		[Fact]
 		public void SoundStartsAfterFiveFramesAndCountsHeaderAndPcm()
 		{
-			var rates = new List<string>();
-			this.manager.SoundMessenger.OutputStringMessage = s => {
-				if (s.StartsWith("samplerate"))
-					rates.Add(s);
-			};
+			var rates = Collect(this.manager.SoundMessenger, "samplerate");
 			for (int i = 0; i < 6; ++i)
 				this.manager.TickControl(new ControlInput());
 			for (int i = 0; i < 6; ++i) {
