@@ -379,7 +379,11 @@ namespace CsBrynhildrLib.Net
 					return null;
 				}
 				Byte[] buffer = new Byte[data_size];
-				scoket.Receive(buffer);
+				if (scoket.Receive(buffer) < data_size) {
+					DisconnectSocket(this.socketGraphics);
+					DisconnectSocket(this.socketSound);
+					return null;
+				}
 				scoket.AddConnectedCount();
 
 				// update traffic count.

@@ -19,7 +19,7 @@ namespace CsBrynhildrLib.Net
 		private char[] passwordChars;
 
 		private Socket Socket { get; set; }
-		public bool Connected { get { return Socket.Connected; } }
+		public bool Connected { get { return Socket != null && Socket.Connected; } }
 		
 
 		public BrynhildrSocketkContainer(
@@ -91,6 +91,7 @@ namespace CsBrynhildrLib.Net
                 Socket.Close();
                 throw new SocketException(10060);
             }
+			Socket.EndConnect(conAr); // throws when the host refused or was unreachable.
 		}
 
 		/// <summary>
@@ -114,8 +115,8 @@ namespace CsBrynhildrLib.Net
 						this.Socket.Shutdown(SocketShutdown.Both);
 				}
 				catch {
-					this.Socket.Close();
 				}
+				this.Socket.Close();
 			}
 			this.Socket = null;
 			this.ConnectedCount = 0;

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using BrynhildrStub;
 using CsBrynhildrLib.Commons;
@@ -69,6 +71,48 @@ namespace CsBrynhildrLib.Tests
 
 			Assert.False(sizeChanged);
 			Assert.Equal(3, Volatile.Read(ref this.server.RefusedCount));
+		}
+
+		[Fact]
+		public void RefusedConnectionIsReportedNotConnected()
+		{
+			this.server.Stop();
+			var connects = Collect(this.manager.ControlMessenger, "connect.");
+			Exception error = null;
+			this.manager.ControlMessenger.OutputExceptionMessage = e => error = e;
+			this.manager.TickControl(new ControlInput());
+
+			Assert.IsType<SocketException>(error);
+			Assert.Empty(connects);
+		}
+
+		[Fact]
+		public unsafe void GraphicsDropsAFrameCutShort()
+		{
+			// a peer that echoes six control ticks, then sends a 100-byte frame's header and 10 bytes.
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var packet = new Byte[256];
+			new Thread(() => {
+				using (var control = listener.AcceptSocket())
+					for (int i = 0; i < 6; ++i) {
+						for (int sum = 0; sum < 256; sum += control.Receive(packet, sum, 256 - sum, SocketFlags.None)) { }
+						control.Send(packet);
+					}
+				fixed (Byte* p = packet)
+					((BrynhildrDefine.COM_DATA*)p)->data_size = 100;
+				using (var graphics = listener.AcceptSocket()) {
+					graphics.Send(packet);
+					graphics.Send(new Byte[10]);
+				}
+			}) { IsBackground = true }.Start();
+			var peer = new BrynhildrConnectManager("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), "secret");
+			for (int i = 0; i < 6; ++i)
+				peer.TickControl(new ControlInput());
+
+			Assert.Null(peer.TickGraphics());
+			peer.Close();
+			listener.Stop();
 		}
 
 		[Fact]
