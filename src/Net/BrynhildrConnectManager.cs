@@ -76,7 +76,7 @@ namespace CsBrynhildrLib.Net
 		public Messenger SoundMessenger { get; private set; }
 
 		private ulong dataSendCount { get; set; }
-		private ulong dataRcivCount { get; set; }
+		private ulong dataReceiveCount { get; set; }
 
 
 		public BrynhildrConnectManager(string host, string port, string password)
@@ -137,7 +137,7 @@ namespace CsBrynhildrLib.Net
 		public void ResetReceiveDataCount()
 		{
 			lock (this) {
-				dataRcivCount = 0;
+				dataReceiveCount = 0;
 			}
 		}
 		/// <summary>
@@ -146,7 +146,7 @@ namespace CsBrynhildrLib.Net
 		public ulong GetReceiveDataCount()
 		{
 			lock (this) {
-				return dataRcivCount;
+				return dataReceiveCount;
 			}
 		}
 		/// <summary>
@@ -155,7 +155,7 @@ namespace CsBrynhildrLib.Net
 		public void SetReceiveDataCount(ulong v)
 		{
 			lock (this) {
-				dataRcivCount = Math.Min(dataRcivCount + v, UInt64.MaxValue);
+				dataReceiveCount = Math.Min(dataReceiveCount + v, UInt64.MaxValue);
 			}
 		}
 
@@ -214,12 +214,12 @@ namespace CsBrynhildrLib.Net
 
 		public void TickControl(ControlInput controlInput)
         {
-			var scoket = this.socketControl;
+			var socket = this.socketControl;
 			this.ControlMessenger.Message("[BrynhildrConnectManager.TickControl()] start. ------------------");
-            if (!scoket.Connected)
+            if (!socket.Connected)
 			{
 				try {
-					scoket.Connect();
+					socket.Connect();
 					ControlMessenger.Message("connect.");
                 }
 				catch(Exception e) {
@@ -232,7 +232,7 @@ namespace CsBrynhildrLib.Net
 				}
 			}
 			
-			if (scoket.Connected)
+			if (socket.Connected)
 			{
 				var com_data = BrynhildrDefine.COM_DATA.CreateNewObject();
 				{
@@ -295,11 +295,11 @@ namespace CsBrynhildrLib.Net
 
 				
 				// send data
-				scoket.SendData(com_data);
+				socket.SendData(com_data);
 				SetSendDataCount(headerSize);
                 
 				// recive data
-				BrynhildrDefine.COM_DATA? reciveData = scoket.ReciveComData();
+				BrynhildrDefine.COM_DATA? reciveData = socket.ReciveComData();
 				this.SetReceiveDataCount(this.headerSize);
 				if (reciveData.HasValue == false)
                 {
@@ -322,7 +322,7 @@ namespace CsBrynhildrLib.Net
 				this.captureCy = reciveData_.server_cy;
 				if (this.ConnectedSizechange != null)
 					this.ConnectedSizechange(this.captureCx, this.captureCy);
-                scoket.AddConnectedCount();
+                socket.AddConnectedCount();
 			}
 		}
 
@@ -334,28 +334,28 @@ namespace CsBrynhildrLib.Net
 			bool canProcess = true;
 			canProcess &= this.socketControl.Connected;
 			canProcess &= (this.socketControl.ConnectedCount > 5);
-			var scoket = this.socketGraphics;
+			var socket = this.socketGraphics;
 			if (canProcess == false)
 				return null;
 			
 			this.GraphicsMessenger.Message("[BrynhildrConnectManager.TickGraphics()] start. ------------------");
-			if (!scoket.Connected)
+			if (!socket.Connected)
 			{
 				try {
-					scoket.Connect();
+					socket.Connect();
 					this.GraphicsMessenger.Message("connect.");
                 }
 				catch(Exception e) {
 					this.GraphicsMessenger.Message("appear exception!");
 					this.GraphicsMessenger.Message(e);
-					ResetSocket(scoket);
+					ResetSocket(socket);
 					this.GraphicsMessenger.Message("reset socket.");
 				}
 			}
 
-			if (scoket.Connected)
+			if (socket.Connected)
 			{
-				BrynhildrDefine.COM_DATA? reciveData = scoket.ReciveComData();
+				BrynhildrDefine.COM_DATA? reciveData = socket.ReciveComData();
 				if (reciveData.HasValue == false) {
 					DisconnectSocket(this.socketGraphics);
 					DisconnectSocket(this.socketSound);
@@ -379,12 +379,12 @@ namespace CsBrynhildrLib.Net
 					return null;
 				}
 				Byte[] buffer = new Byte[data_size];
-				if (scoket.Receive(buffer) < data_size) {
+				if (socket.Receive(buffer) < data_size) {
 					DisconnectSocket(this.socketGraphics);
 					DisconnectSocket(this.socketSound);
 					return null;
 				}
-				scoket.AddConnectedCount();
+				socket.AddConnectedCount();
 
 				// update traffic count.
 				this.SetReceiveDataCount((ulong)data_size);
@@ -404,29 +404,29 @@ namespace CsBrynhildrLib.Net
 			bool can = true;
 			can &= this.socketGraphics.Connected;
 			can &= this.socketGraphics.ConnectedCount > 5;
-			var scoket = this.socketSound;
+			var socket = this.socketSound;
 			if (can == false)
 				return;
 			
 			this.SoundMessenger.Message("[BrynhildrConnectManager.TickSound()] start. ------------------");
-			if (!scoket.Connected)
+			if (!socket.Connected)
 			{
 				try {
-					scoket.Connect();
+					socket.Connect();
 					this.SoundMessenger.Message("connect.");
                 }
 				catch(Exception e) {
 					this.SoundMessenger.Message("appear exception!");
 					this.SoundMessenger.Message(e);
-					ResetSocket(scoket);
+					ResetSocket(socket);
 					this.SoundMessenger.Message("reset socket.");
 				}
 				
 			}
 
-			if (scoket.Connected)
+			if (socket.Connected)
 			{
-				BrynhildrDefine.COM_DATA? receiveData = scoket.ReciveComData();
+				BrynhildrDefine.COM_DATA? receiveData = socket.ReciveComData();
                 if (receiveData.HasValue == false) {
                     DisconnectSocket(this.socketSound);
                     return;
@@ -444,7 +444,7 @@ namespace CsBrynhildrLib.Net
 					return;
 				}
 				Byte[] buffer = new Byte[p2];
-				scoket.Receive(buffer);
+				socket.Receive(buffer);
 
 				// update traffic count.
 				this.SetReceiveDataCount((ulong)p2);

@@ -142,8 +142,8 @@ namespace CsBrynhildrLib.Net
 			var sum_length = 0;
 			while (sum_length < buffer.Length)
 			{
-				var recievelength = Math.Min(buffer.Length - sum_length, BufSize);
-				var length = this.Socket.Receive(buffer, sum_length, recievelength, SocketFlags.None);
+				var receiveLength = Math.Min(buffer.Length - sum_length, BufSize);
+				var length = this.Socket.Receive(buffer, sum_length, receiveLength, SocketFlags.None);
 				if (length <= 0)
 					break;
 				sum_length += length;
