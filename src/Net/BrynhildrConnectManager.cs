@@ -237,8 +237,7 @@ namespace CsBrynhildrLib.Net
 				var com_data = BrynhildrDefine.COM_DATA.CreateNewObject();
 				{
 					// for unsafe code. only "0000"(Fix size 4 byte).
-					var s = "0000";
-					var bytes = System.Text.Encoding.ASCII.GetBytes(s);
+					var bytes = System.Text.Encoding.ASCII.GetBytes("0000");
 					var copy_sz = 4;
 					unsafe
 					{
@@ -291,7 +290,7 @@ namespace CsBrynhildrLib.Net
 				// sound
 				com_data.sound_type = controlInput.SoundType;
 				com_data.sound_capture = controlInput.SoundCapture;
-				com_data.sound_quality = (int)controlInput.SoundQuarity;
+				com_data.sound_quality = controlInput.SoundQuarity;
 
 				
 				// send data
@@ -435,19 +434,18 @@ namespace CsBrynhildrLib.Net
 				this.SetReceiveDataCount(this.headerSize);
 
 				var receiveData_ = receiveData.Value;
-				var p1 = receiveData_.samplerate;
-				long p2 = (long)receiveData_.data_size;
-				this.SoundMessenger.Message(string.Format("samplerate({0:#,#})", p1));
-				this.SoundMessenger.Message(string.Format("sound_size({0:#,#}L ({1:#,#}))", p2, receiveData_.data_size));
+				long soundSize = receiveData_.data_size;
+				this.SoundMessenger.Message(string.Format("samplerate({0:#,#})", receiveData_.samplerate));
+				this.SoundMessenger.Message(string.Format("sound_size({0:#,#}L ({1:#,#}))", soundSize, receiveData_.data_size));
 				if (receiveData_.data_size < 0) {
 					DisconnectSocket(this.socketSound);
 					return;
 				}
-				Byte[] buffer = new Byte[p2];
+				Byte[] buffer = new Byte[soundSize];
 				socket.Receive(buffer);
 
 				// update traffic count.
-				this.SetReceiveDataCount((ulong)p2);
+				this.SetReceiveDataCount((ulong)soundSize);
 			}
 		}
 	}

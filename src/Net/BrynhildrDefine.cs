@@ -65,8 +65,7 @@ namespace CsBrynhildrLib.Net
 				var bytes = new Byte[sz];
 				fixed (Byte* p = bytes)
 				{
-					var com_data = *((COM_DATA*)p);
-					return com_data;
+					return *(COM_DATA*)p;
 				}
 			}
 		}
